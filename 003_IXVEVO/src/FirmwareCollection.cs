@@ -1,0 +1,146 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.IO;
+using System.Reflection;
+
+namespace IXVEVO {
+    /// <summary>
+    /// A collection of installable firmware components.
+    /// </summary>
+    public class FirmwareCollection {
+        /// <summary>
+        /// List of all firmware component loaded into memory
+        /// </summary>
+        public List<IFirmware> Collection { get; private set; }
+
+        /// <summary>
+        /// Load a list of DLLs into memory
+        /// </summary>
+        /// <param name="dllPaths">List of paths of DLLs to load</param>
+        public void LoadCollection(List<string> dllPaths) {
+            Global.Log.TraceIn();
+
+            // Each call replaces the list, so plug-ins from an earlier call are discarded rather
+            // than merged.
+            Collection = new List<IFirmware>();
+
+            // for each DLL
+            foreach (string DLL in dllPaths) {
+                Global.Log.Verbose("Loading dll: {0}", DLL);
+
+                // get the absolute path
+                string path = Path.GetFullPath(DLL);
+                Global.Log.Verbose("Absolute path: {0}", path);
+
+                try {
+                    // check if it is a C# dll
+                    Global.Log.Verbose("Attempting to load as C#");
+                    // Reads only the assembly manifest without loading the file; a native DLL
+                    // throws BadImageFormatException here, which routes it to LoadCDll below.
+                    AssemblyName.GetAssemblyName(path);
+
+                    // load the dll as C#
+                    LoadCSharpDll(path);
+                }
+                catch (FileNotFoundException) {
+                    // Failures are logged per file so that one bad path does not stop the
+                    // remaining paths from loading.
+                    Global.Log.Error("File not found: {0}", path);
+                }
+                catch (FileLoadException) {
+                    Global.Log.Error("Cannot load: {0}", path);
+                }
+                catch (BadImageFormatException) {
+                    // if it is not a c# dll, load it as unmanaged
+                    Global.Log.Verbose("DLL is not .NET. Attempt to load a C/C++.");
+                    // Only this catch leads to the native path; a missing or unloadable file is
+                    // logged and skipped without a second attempt.
+                    LoadCDll(path);
+                }
+            }
+
+            Global.Log.TraceOut();
+        }
+
+        /// <summary>
+        /// Load a C# dll into memory
+        /// </summary>
+        /// <param name="path">Path of DLL to load</param>
+        private void LoadCSharpDll(string path) {
+            Global.Log.TraceIn();
+
+            // A file that fails here is not retried as native, because only the manifest check
+            // above decides the route.
+            Assembly ass = null;
+            try {
+                // load the DLL into memory
+                ass = Assembly.LoadFile(path);
+            }
+            catch (Exception e) {
+                Global.Log.Error("Could not load assembly: {0}", path);
+                Global.LogException(e);
+                Global.Log.TraceOut();
+                return;
+            }
+
+            // in case assembly load was successful, but ass is still null
+            if (ass == null) {
+                Global.Log.Error("Loaded assembly was null: {0}", path);
+                Global.Log.TraceOut();
+                return;
+            }
+
+            // Any failure while scanning or instantiating drops the rest of this assembly, but
+            // instances already added to Collection stay there.
+            try {
+                // loop thru all types in the assembly
+                foreach (Type ty in ass.GetTypes()) {
+                    // loop thru all interfaces implemented by the class
+                    foreach (Type inf in ty.GetInterfaces()) {
+                        // check that the class implements IFirmwareInstall
+                        if (inf.Name.Equals("IFirmwareInstall") && inf.GetCustomAttributes(typeof(VersionAttribute), false).Length > 0) {
+                            // The match is by interface name only and also requires
+                            // VersionAttribute on the interface itself, so an interface of that
+                            // name from another assembly also qualifies.
+                            Global.Log.Verbose(@"Loading interface from {0}", path);
+                            // create instance of the class
+                            IFirmwareInstall install = Activator.CreateInstance(ty) as IFirmwareInstall;
+                            // add the instance to our list
+                            Collection.Add(new FirmwareCSharp(install));
+                            // found the interface, no need to check any more
+                            break;
+                        }
+                    }
+                }
+            }
+            catch (Exception e) {
+                Global.Log.Error("Exception caught");
+                Global.LogException(e);
+                Global.Log.TraceOut();
+                return;
+            }
+
+            Global.Log.TraceOut();
+        }
+
+        /// <summary>
+        /// Load a C/C++ dll into memory
+        /// </summary>
+        /// <param name="path">Path of the DLL to load</param>
+        private void LoadCDll(string path) {
+            Global.Log.TraceIn();
+
+            // create new C firmware object
+            FirmwareC fc = new FirmwareC();
+            // A native DLL joins the collection only when Load returns true; a false result adds
+            // nothing and logs nothing here.
+            if (fc.Load(path)) {         // load the firmware
+                Global.Log.Verbose("Successfully loaded DLL. Adding to collection.");
+                Collection.Add(fc);     // add to the collection
+            }
+
+            Global.Log.TraceOut();
+        }
+    }
+}
