@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using IXVEVO.FirmwareInstaller;
 using System.Globalization;
 
 namespace IXVEVO

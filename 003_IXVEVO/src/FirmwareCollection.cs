@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using System.Reflection;
+using IXVEVO.FirmwareInstaller;
 
 namespace IXVEVO {
     /// <summary>
@@ -17,8 +18,8 @@ namespace IXVEVO {
         /// <summary>
         /// Load a list of DLLs into memory
         /// </summary>
-        /// <param name="dllPaths">List of paths of DLLs to load</param>
-        public void LoadCollection(List<string> dllPaths) {
+        /// <param name="dllPaths">The package's firmware components, each with the path of its DLL</param>
+        public void LoadCollection(List<FirmwareDll> dllPaths) {
             Global.Log.TraceIn();
 
             // Each call replaces the list, so plug-ins from an earlier call are discarded rather
@@ -26,7 +27,8 @@ namespace IXVEVO {
             Collection = new List<IFirmware>();
 
             // for each DLL
-            foreach (string DLL in dllPaths) {
+            foreach (FirmwareDll dll in dllPaths) {
+                string DLL = dll.Path;
                 Global.Log.Verbose("Loading dll: {0}", DLL);
 
                 // get the absolute path
@@ -41,7 +43,7 @@ namespace IXVEVO {
                     AssemblyName.GetAssemblyName(path);
 
                     // load the dll as C#
-                    LoadCSharpDll(path);
+                    LoadCSharpDll(path, dll);
                 }
                 catch (FileNotFoundException) {
                     // Failures are logged per file so that one bad path does not stop the
@@ -56,7 +58,7 @@ namespace IXVEVO {
                     Global.Log.Verbose("DLL is not .NET. Attempt to load a C/C++.");
                     // Only this catch leads to the native path; a missing or unloadable file is
                     // logged and skipped without a second attempt.
-                    LoadCDll(path);
+                    LoadCDll(path, dll);
                 }
             }
 
@@ -67,7 +69,7 @@ namespace IXVEVO {
         /// Load a C# dll into memory
         /// </summary>
         /// <param name="path">Path of DLL to load</param>
-        private void LoadCSharpDll(string path) {
+        private void LoadCSharpDll(string path, FirmwareDll dll) {
             Global.Log.TraceIn();
 
             // A file that fails here is not retried as native, because only the manifest check
@@ -96,6 +98,10 @@ namespace IXVEVO {
             try {
                 // loop thru all types in the assembly
                 foreach (Type ty in ass.GetTypes()) {
+                    // Only a class that can be created, and the one the config's Class names when it names one.
+                    if (ty.IsAbstract || (!string.IsNullOrEmpty(dll.ClassName) && !ty.Name.Equals(dll.ClassName, StringComparison.OrdinalIgnoreCase))) {
+                        continue;
+                    }
                     // loop thru all interfaces implemented by the class
                     foreach (Type inf in ty.GetInterfaces()) {
                         // check that the class implements IFirmwareInstall
@@ -107,7 +113,7 @@ namespace IXVEVO {
                             // create instance of the class
                             IFirmwareInstall install = Activator.CreateInstance(ty) as IFirmwareInstall;
                             // add the instance to our list
-                            Collection.Add(new FirmwareCSharp(install));
+                            Collection.Add(new FirmwareCSharp(install, dll));
                             // found the interface, no need to check any more
                             break;
                         }
@@ -128,11 +134,11 @@ namespace IXVEVO {
         /// Load a C/C++ dll into memory
         /// </summary>
         /// <param name="path">Path of the DLL to load</param>
-        private void LoadCDll(string path) {
+        private void LoadCDll(string path, FirmwareDll dll) {
             Global.Log.TraceIn();
 
             // create new C firmware object
-            FirmwareC fc = new FirmwareC();
+            FirmwareC fc = new FirmwareC(dll);
             // A native DLL joins the collection only when Load returns true; a false result adds
             // nothing and logs nothing here.
             if (fc.Load(path)) {         // load the firmware

@@ -5,6 +5,7 @@ namespace IXVEVO
     /// <summary>
     /// HPFI class names for firmware referencing
     /// </summary>
+    [Version("1")]
     public interface IFirmwareInstall
     {
         /// <summary>

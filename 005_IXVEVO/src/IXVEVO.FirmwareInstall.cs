@@ -30,5 +30,11 @@ namespace IXVEVO
         FW_UPDATE_IN_PROGRESS,                /* Due to previous firmware update in progress status */
         UPDATE_BLOCKED,                       /* Update currently not allowed */
         DOWNGRADE_FAILED,                     /* Downgrade not permitted, and allow equal to false*/
+        HPFI_SUCCESS = SUCCESS,
+        HPFI_RESULT_SUCCESS = SUCCESS,
+        HPFI_RESULT_INTERNAL_ERROR = FAILED,
+        HPFI_RESULT_NOT_UPDATABLE = 15,
+        HPFI_RESULT_ACCESS_DENIED = 16,
+        HPFI_RESULT_IO_ERROR = 17,
     }
 }

@@ -78,7 +78,7 @@ namespace IXVEVO.FirmwareInstaller
         #region Public Enums
 
         /// <summary>
-        /// Only the Type values "dock", "battery", "display", "rpos" and "usb-c display" map here,
+        /// Only the Type values "dock", "battery", "display", "rpos", "usb-c display" and "commercial" map here,
         /// compared case-insensitively; any other text leaves PackageType at its default, DOCK.
         /// </summary>
         public enum TYPE
@@ -87,7 +87,8 @@ namespace IXVEVO.FirmwareInstaller
             BATTERY,
             DISPLAY,
             USBC_DISPLAY,
-            RPOS
+            RPOS,
+            COMMERCIAL
         }
 
         #endregion
@@ -160,7 +161,7 @@ namespace IXVEVO.FirmwareInstaller
         /// Static, so the value from the most recent Load is shared by every ConfigReader; kept as
         /// text, with no check that it is a number.
         /// </summary>
-        public static string InstallTimeMinutes { get; private set; }
+        public static string InstallTimeMinutes { get; private set; } = "10";
         public List<FirmwareDll> FirmwareDlls { get; private set; }
         /// <summary>
         /// DevicePath, DeviceVID and DevicePID are filled independently, so a device node lacking
@@ -296,6 +297,8 @@ namespace IXVEVO.FirmwareInstaller
                     PackageType = TYPE.RPOS;
                 else if (packageTypeNode.InnerText.ToLower().Equals("usb-c display"))
                     PackageType = TYPE.USBC_DISPLAY;
+                else if (packageTypeNode.InnerText.ToLower().Equals("commercial"))
+                    PackageType = TYPE.COMMERCIAL;
 
                 Global.Log.Verbose("Type={0}", PackageType);
 

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.ComponentModel;
+using IXVEVO.FirmwareInstaller;
 
 namespace IXVEVO
 {
@@ -56,7 +57,6 @@ namespace IXVEVO
         { 
             Global.Log.TraceIn();
 
-            FirmwareCollection collection = new FirmwareCollection();
             ConfigReader      reader      = new ConfigReader();
 
             // On either early return DisplayList is left as it was and Status is not touched; only
@@ -68,8 +68,20 @@ namespace IXVEVO
                 return;
             }
 
+            this.Load(reader);
+            Global.Log.TraceOut();
+        }
+
+        /// <summary>
+        /// Adds a row for each plug-in of the loaded config that loads.
+        /// </summary>
+        public void Load(ConfigReader reader)
+        {
+            Global.Log.TraceIn();
+
+            FirmwareCollection collection = new FirmwareCollection();
             Global.Log.Verbose("Loaded firmwares...");
-            collection.LoadCollection(reader.FirmwarePaths);
+            collection.LoadCollection(reader.FirmwareDlls);
 
             if (collection.Collection.Count == 0)
             {

@@ -816,5 +816,32 @@ namespace IXVEVO {
                 return ResourceManager.GetString("Warning_Title_USBC_Display", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Do not turn off your computer or disconnect any device until the update completes..
+        /// </summary>
+        public static string Warning {
+            get {
+                return ResourceManager.GetString("Warning", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Do not disconnect the USB-C to USB-C cable between the computer and the display until the update completes..
+        /// </summary>
+        public static string Warning_USBC_To_USBC {
+            get {
+                return ResourceManager.GetString("Warning_USBC_To_USBC", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Do not disconnect the webcam or its USB cable until the update completes..
+        /// </summary>
+        public static string Warning_Webcam {
+            get {
+                return ResourceManager.GetString("Warning_Webcam", resourceCulture);
+            }
+        }
     }
 }
