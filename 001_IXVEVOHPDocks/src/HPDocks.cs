@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.ComponentModel.Design.Serialization;
 using System.IO;
 using System.Linq;
-using System.Runtime.Remoting.Messaging;
 using System.Xml.Serialization;
 
 // Reference to the HPFIrmwareInstall.dll  !!!!
