@@ -3,6 +3,7 @@ using System.IO;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
+using FirmwareInstaller;
 
 namespace IXVEVO.FirmwareInstaller
 {
@@ -218,7 +219,7 @@ namespace IXVEVO.FirmwareInstaller
 		{
 			CountdownProgressValue = e.ProgressPercentage;
 			// Turns remaining ticks back into whole seconds for display, e.g. 455 ticks gives 45.
-			CountDownProgressText = string.Format(global::FirmwareInstaller.Strings.FlashCountdownFmt, (e.ProgressPercentage * COUNTDOWN_SLEEP_MS) / 1000);
+			CountDownProgressText = string.Format(Strings.FlashCountdownFmt, (e.ProgressPercentage * COUNTDOWN_SLEEP_MS) / 1000);
 			OnCountdown();
 		}
 

@@ -8,7 +8,7 @@ using System.Windows.Interop;
 using System.Threading.Tasks;
 
 using Postponer = IXVEVO.FirmwareInstaller.Postponer;
-using IXVEVO.FirmwareController;
+using FirmwareInstaller;
 using System.Globalization;
 using static IXVEVO.FirmwareInstaller.InstallLogWriter;
 
@@ -85,7 +85,7 @@ namespace IXVEVO.FirmwareInstaller
                 FlashPostponer = new Postponer(vm.WinRegistry);
                 // The postpone time is stored in seconds and shown in whole minutes through
                 // integer division. For example, 900 seconds shows 15 and 90 seconds shows 1.
-                btnPostpone.Content = String.Format(global::FirmwareInstaller.Strings.PostponeFmt, FlashPostponer.PostponeTimeInSecs / 60);
+                btnPostpone.Content = String.Format(Strings.PostponeFmt, FlashPostponer.PostponeTimeInSecs / 60);
                 ResizeMode = ResizeMode.CanResize;
                 //Main form size should adjust without overlap (user notifications)
                 Width = 400;
@@ -106,6 +106,11 @@ namespace IXVEVO.FirmwareInstaller
                 ForceCheckBox.Visibility = Visibility.Collapsed;
                 CloseButton.Visibility = Visibility.Collapsed;
                 ProgressBarStatus.Visibility = Visibility.Visible;
+                // With the start button hidden, the install starts once the window is shown.
+                if (!userNotify)
+                {
+                    ContentRendered += (sender, e) => StartButton_Click(StartButton, null);
+                }
             }
 
             // Both conditions must hold. The registry value is treated as a bit mask, so other
@@ -245,7 +250,7 @@ namespace IXVEVO.FirmwareInstaller
                 AllowClose = false;
                 // OnOKUserNotify is also the elapse callback. When the countdown ends the install
                 // starts as if the user had clicked update now.
-                FlashPostponer.StartCountdown(null,     // do nothing on timer tick
+                FlashPostponer.StartCountdown(() => { }, // do nothing on timer tick
                     () =>                               // call this this on postpone expiration
                     {                                   // check if there is still package connected with out of date version
                         var vm = (MainViewModel)DataContext;
