@@ -134,6 +134,7 @@ namespace IXVEVO.Tests
                 Assert.Equal(CancelTransactionStatus.DeviceIoControlFailed, device.CancelTransaction());
             }
 
+            Assert.Null(HPDocksIOCTL.GetDevice(new IntPtr(DeviceIOCTL.INVALID_HANDLE_VALUE), new Logger("DriverTest")));
             string missing = dock + ".gone";
             Exception ex = Assert.ThrowsAny<Exception>(() => HPDocksIOCTL.GetDevice(missing, new Logger("DriverTest")));
             Assert.Equal(new System.ComponentModel.Win32Exception(2).Message, ex.Message);

@@ -99,17 +99,13 @@ namespace IXVEVO.Tests
             Assert.True(firmware.CanInstall());
             Assert.False(firmware.OutOfDate());
 
-            plugin.Installed = Info(HPFI_RESULT.SUCCESS, "1.9");
-            firmware.ReadInstalledFirmwareInfo();
-            Assert.True(firmware.OutOfDate());
-
-            plugin.Installed = Info(HPFI_RESULT.SUCCESS, "1.10");
-            firmware.ReadInstalledFirmwareInfo();
-            Assert.False(firmware.OutOfDate());
-
-            plugin.Installed = Info(HPFI_RESULT.SUCCESS, "2.0");
-            firmware.ReadInstalledFirmwareInfo();
-            Assert.False(firmware.OutOfDate());
+            // Versions compare by number: 1.10 is newer than 1.9; equal or newer installed is current.
+            foreach (var (installed, outOfDate) in new[] { ("1.9", true), ("1.10", false), ("2.0", false) })
+            {
+                plugin.Installed = Info(HPFI_RESULT.SUCCESS, installed);
+                firmware.ReadInstalledFirmwareInfo();
+                Assert.Equal(outOfDate, firmware.OutOfDate());
+            }
 
             plugin.Packaged = Info(HPFI_RESULT.PACKAGED_FIRMWARE_MISSING, "1.0");
             firmware.ReadPackagedFirmwareInfo();
