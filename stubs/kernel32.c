@@ -1,5 +1,5 @@
 /* Stand-in for Windows' kernel32.dll on machines without Windows.
- * LoadLibraryA/GetProcAddress/FreeLibrary map to dlopen/dlsym/dlclose.
+ * LoadLibraryA/GetProcAddress map to dlopen/dlsym.
  * CreateFileW/DeviceIoControl/CloseHandle act as a plain dock driver whose state lives in the
  * text file at the device path: one line per control function, "<function hex> <reply bytes hex>",
  * e.g. "40 04 03 02 01" answers GET_VERSION with those four bytes. Each request is written to
@@ -18,7 +18,6 @@
 
 void *LoadLibraryA(const char *name) { return dlopen(name, RTLD_NOW | RTLD_LOCAL); }
 void *GetProcAddress(void *module, const char *name) { return dlsym(module, name); }
-int FreeLibrary(void *module) { return dlclose(module) == 0; }
 
 unsigned int GetLastError(void) { return (unsigned int)errno; }
 

@@ -158,8 +158,8 @@ namespace IXVEVO.FirmwareInstaller
         public Version PackageVersion { get; private set; }
         public string UpgradeCode { get; private set; }
         /// <summary>
-        /// Static, so the value from the most recent Load is shared by every ConfigReader; kept as
-        /// text, with no check that it is a number.
+        /// Static, so the value from the most recent Load is shared by every ConfigReader, and the
+        /// default 10 before any Load; kept as text, with no check that it is a number.
         /// </summary>
         public static string InstallTimeMinutes { get; private set; } = "10";
         public List<FirmwareDll> FirmwareDlls { get; private set; }
