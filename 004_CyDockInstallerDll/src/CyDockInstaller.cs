@@ -157,12 +157,14 @@ namespace CyDockInstallerDll
         }
 
         /// <summary>
-        /// Deinitialization runs on the finalizer thread, at a time the GC decides.
+        /// Deinitialization runs on the finalizer thread, at a time the GC decides. An object whose
+        /// constructor threw before the library was initialized is finalized too, and skips it.
         /// </summary>
         ~CyDllInterface()
         {
             //Deinitialize ezpd library.
-            CyDllApis.DockToolDeinitiallize(0, true);
+            if (this.m_logMessageCb != null)
+                CyDllApis.DockToolDeinitiallize(0, true);
         }
 
         // Read Firmware image path from config file

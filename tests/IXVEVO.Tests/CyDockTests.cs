@@ -25,6 +25,10 @@ namespace IXVEVO.Tests
             Assert.Equal(Resources.GenericName, firmware.PackagedFirmwareInfo.Name);
             string log = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(dir, Resources.LogDirectory))));
             Assert.Contains(Resources.DigitalVerificationFailed, log);
+
+            // The refused interface is finalized without calling into the vendor DLL.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
         }
 
         [Fact]
