@@ -46,39 +46,18 @@ namespace IXVEVO.FirmwareInstall
 
         public FirmwareInfo PackagedFirmwareInfo(FirmwareOption option)
         {
-            try
+            return Run("Reading packaged firmware", HPFI_RESULT.PACKAGED_FIRMWARE_MISSING, firmware =>
             {
-                Firmware firmware = Entry();
                 Offer offer = Offers(firmware).Select(path => new Offer(path, VersionBase(firmware))).First();
                 logger.AppendLog("Packaged version: " + offer.VersionNew);
                 return Info(firmware, HPFI_RESULT.SUCCESS, new FirmwareVersion(offer.VersionNew.ToString()));
-            }
-            catch (Exception ex)
-            {
-                logger.AppendLog("Packaged firmware unavailable: " + ex.Message);
-                return new FirmwareInfo { Name = name, Result = HPFI_RESULT.PACKAGED_FIRMWARE_MISSING, ErrorMsg = ex.Message };
-            }
+            });
         }
 
         public FirmwareInfo InstalledFirmwareInfo(FirmwareOption option)
         {
-            try
-            {
-                Firmware firmware = Entry();
-                using (HPDocksIOCTL device = Open(option))
-                {
-                    if (device == null)
-                    {
-                        return NotConnected(firmware, "Dock not found");
-                    }
-                    return Info(firmware, HPFI_RESULT.SUCCESS, ReadVersion(device, firmware));
-                }
-            }
-            catch (Exception ex)
-            {
-                logger.AppendLog("Installed firmware unavailable: " + ex.Message);
-                return new FirmwareInfo { Name = name, Result = HPFI_RESULT.DEVICE_NOT_CONNECTED, ErrorMsg = ex.Message };
-            }
+            return Run("Reading installed firmware", HPFI_RESULT.DEVICE_NOT_CONNECTED, firmware =>
+                WithDock(firmware, option, device => Info(firmware, HPFI_RESULT.SUCCESS, ReadVersion(device, firmware))));
         }
 
         /// <summary>
@@ -87,9 +66,8 @@ namespace IXVEVO.FirmwareInstall
         /// </summary>
         public FirmwareInfo Install(FirmwareOption option)
         {
-            try
+            return Run("Install", HPFI_RESULT.FAILED, firmware =>
             {
-                Firmware firmware = Entry();
                 foreach (string path in Offers(firmware))
                 {
                     Offer offer = new Offer(path, VersionBase(firmware));
@@ -99,13 +77,8 @@ namespace IXVEVO.FirmwareInstall
                     logger.AppendLog("Offer " + path + ": force " + option.force + ", stage " + option.stage);
                 }
 
-                using (HPDocksIOCTL device = Open(option))
+                return WithDock(firmware, option, device =>
                 {
-                    if (device == null)
-                    {
-                        return NotConnected(firmware, "Dock not found");
-                    }
-
                     logger.AppendLog("Cancel transaction: " + device.CancelTransaction());
                     StartTransactionStatus start = device.StartTransaction(option.force, option.stage);
                     logger.AppendLog("Start transaction: " + start);
@@ -133,12 +106,43 @@ namespace IXVEVO.FirmwareInstall
                         default:
                             return Info(firmware, HPFI_RESULT.FAILED, null, "Update failed: " + status);
                     }
-                }
+                });
+            });
+        }
+
+        /// <summary>
+        /// Runs one step on the installer's firmware entry; a failure becomes an info with the
+        /// given result and its message.
+        /// </summary>
+        private FirmwareInfo Run(string step, HPFI_RESULT failure, Func<Firmware, FirmwareInfo> call)
+        {
+            try
+            {
+                return call(Entry());
             }
             catch (Exception ex)
             {
-                logger.AppendLog("Install failed: " + ex.Message);
-                return new FirmwareInfo { Name = name, Result = HPFI_RESULT.FAILED, ErrorMsg = ex.Message };
+                logger.AppendLog(step + " failed: " + ex.Message);
+                return new FirmwareInfo { Name = name, Result = failure, ErrorMsg = ex.Message };
+            }
+        }
+
+        /// <summary>
+        /// Runs a call on the dock driver: the one the host's PNP device id names, else the first
+        /// dock of the interface class; no dock gives DEVICE_NOT_CONNECTED.
+        /// </summary>
+        private FirmwareInfo WithDock(Firmware firmware, FirmwareOption option, Func<HPDocksIOCTL, FirmwareInfo> call)
+        {
+            using (HPDocksIOCTL device = string.IsNullOrEmpty(option.PNPDeviceID)
+                ? HPDocksIOCTL.GetDevice(DOCK_INTERFACE_GUID, logger)
+                : HPDocksIOCTL.GetDevice(option.PNPDeviceID, logger))
+            {
+                if (device == null)
+                {
+                    logger.AppendLog("Dock not found");
+                    return Info(firmware, HPFI_RESULT.DEVICE_NOT_CONNECTED, null, "Dock not found");
+                }
+                return call(device);
             }
         }
 
@@ -169,26 +173,10 @@ namespace IXVEVO.FirmwareInstall
             return string.IsNullOrEmpty(firmware.VersionFormat) ? 16 : int.Parse(firmware.VersionFormat);
         }
 
-        /// <summary>
-        /// The driver named by the host's PNP device id, else the first dock of the interface class.
-        /// </summary>
-        private HPDocksIOCTL Open(FirmwareOption option)
-        {
-            return string.IsNullOrEmpty(option.PNPDeviceID)
-                ? HPDocksIOCTL.GetDevice(DOCK_INTERFACE_GUID, logger)
-                : HPDocksIOCTL.GetDevice(option.PNPDeviceID, logger);
-        }
-
         private static FirmwareVersion ReadVersion(HPDocksIOCTL device, Firmware firmware)
         {
             int versionBase = VersionBase(firmware);
             return new FirmwareVersion(string.Join(".", device.GetVersion().Split('.').Select(part => Convert.ToInt32(part, versionBase))));
-        }
-
-        private FirmwareInfo NotConnected(Firmware firmware, string message)
-        {
-            logger.AppendLog(message);
-            return Info(firmware, HPFI_RESULT.DEVICE_NOT_CONNECTED, null, message);
         }
 
         private static FirmwareInfo Info(Firmware firmware, HPFI_RESULT result, FirmwareVersion version, string message = null)
