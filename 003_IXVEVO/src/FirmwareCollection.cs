@@ -45,7 +45,7 @@ namespace IXVEVO {
                     // load the dll as C#
                     LoadCSharpDll(path, dll);
                 }
-                catch (FileNotFoundException) {
+                catch (IOException e) when (e is FileNotFoundException || e is DirectoryNotFoundException) {
                     // Failures are logged per file so that one bad path does not stop the
                     // remaining paths from loading.
                     Global.Log.Error("File not found: {0}", path);

@@ -12,7 +12,7 @@ namespace IXVEVO
         public FirmwareVersion() : this(0, 0) { }
 
         /// <summary>
-        /// Throws for text that is not two to four numeric parts, e.g. "1.2.3".
+        /// Throws for text that is not two to four numeric parts, e.g. "1" or "1.2.x".
         /// </summary>
         public FirmwareVersion(string version)
         {

@@ -12,13 +12,18 @@ namespace IXVEVO.Tests
         public void LoadCollection_WrapsNativePluginsAndSkipsBadFiles()
         {
             string missing = Path.Combine(TestFiles.NewFolder(), "missing.dll");
+            string missingFolder = Path.Combine(TestFiles.NewFolder(), "x64", "Dock.dll");
             List<IFirmware> collection = TestFiles.Load(
                 TestFiles.Dll(TestFiles.NativePlugin("2.0.0.0", "1.0.0.0")),
                 TestFiles.Dll(missing),
-                TestFiles.Dll(TestFiles.Stub("hpfi_device.dll")));
+                TestFiles.Dll(TestFiles.Stub("hpfi_device.dll")),
+                TestFiles.Dll(missingFolder),
+                TestFiles.Dll(TestFiles.NativePlugin("2.0.0.0", "1.0.0.0")));
 
-            Assert.IsType<FirmwareC>(Assert.Single(collection));
+            Assert.Equal(2, collection.Count);
+            Assert.All(collection, firmware => Assert.IsType<FirmwareC>(firmware));
             Assert.Contains("File not found: " + missing, TestFiles.TraceLog());
+            Assert.Contains("File not found: " + missingFolder, TestFiles.TraceLog());
             Assert.Contains(TestFiles.Stub("hpfi_device.dll") + " lacks an HPFI_ export", TestFiles.TraceLog());
         }
     }
