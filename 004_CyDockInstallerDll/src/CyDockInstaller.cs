@@ -120,6 +120,7 @@ namespace CyDockInstallerDll
         private DockUpdateConfigXml m_configXml;
         private CyDllApis.LogCallback m_logMessageCb;
         private CyFileManager m_fileMgr;
+        private Boolean m_initialized;
 
         public CyDllInterface(CyFileManager fileMgr)
         {
@@ -153,17 +154,18 @@ namespace CyDockInstallerDll
             if (exeCode != 0)
                 throw new CyExceptionToLogged(Properties.Resources.InitiallisationError + exeCode);
 
+            this.m_initialized = true;
             CyDeviceLoader.WriteLog(Properties.Resources.Initiallized);
         }
 
         /// <summary>
         /// Deinitialization runs on the finalizer thread, at a time the GC decides. An object whose
-        /// constructor threw before the library was initialized is finalized too, and skips it.
+        /// constructor threw, so that the library was not initialized, is finalized too, and skips it.
         /// </summary>
         ~CyDllInterface()
         {
             //Deinitialize ezpd library.
-            if (this.m_logMessageCb != null)
+            if (this.m_initialized)
                 CyDllApis.DockToolDeinitiallize(0, true);
         }
 
