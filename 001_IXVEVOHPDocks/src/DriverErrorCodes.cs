@@ -3,25 +3,23 @@ using System.Collections.Generic;
 namespace IXVEVO.HPDocks
 {   
     /// <summary>
-    /// Maps a driver status code to its error name. The table is empty until an instance of this
-    /// class has been constructed.
+    /// Maps a driver status code to its error name.
     /// </summary>
     class DriverErrorCodes
     {
         
         /// <summary>
-        /// One table shared by every caller; the constructor only adds to it. A lookup made before
-        /// construction finds nothing. The indexer then throws KeyNotFoundException, while
+        /// One table shared by every caller, filled by the static constructor before its first use.
+        /// For a code that has no entry, the indexer throws KeyNotFoundException, while
         /// TryGetValue returns false.
         /// </summary>
         public static Dictionary<uint, string> ErrorCodes = new Dictionary<uint, string>();
 
         /// <summary>
-        /// This constructor has no access modifier, so it is private. Only code inside this class
-        /// can create an instance and fill the table. It must run at most once, because
-        /// Dictionary.Add throws ArgumentException for a key that is already present.
+        /// The runtime runs this static constructor once, before the table is first read, so
+        /// Dictionary.Add never meets a key that is already present.
         /// </summary>
-        DriverErrorCodes()
+        static DriverErrorCodes()
         {
             // BEGIN: FIRMWARE UPDATE TRANSPORT RELATED ERROR CODES
 

@@ -76,9 +76,9 @@ namespace IXVEVO.HPDocks
             versionBase = versionFormatBase;
 
             // The header is 16 bytes, read little-endian. A shorter file throws
-            // EndOfStreamException.
-            FileStream stream = File.OpenRead(binFilePath);
-            BinaryReader reader = new BinaryReader(stream);
+            // EndOfStreamException, and the file is closed all the same.
+            using FileStream stream = File.OpenRead(binFilePath);
+            using BinaryReader reader = new BinaryReader(stream);
 
             // Field order must stay identical to Save: component word, revision, build, minor,
             // major, hardware variant mask, product word.

@@ -138,6 +138,8 @@ namespace IXVEVO.Tests
             string missing = dock + ".gone";
             Exception ex = Assert.ThrowsAny<Exception>(() => HPDocksIOCTL.GetDevice(missing, new Logger("DriverTest")));
             Assert.Equal(new System.ComponentModel.Win32Exception(2).Message, ex.Message);
+
+            Assert.Equal("ERROR_STATUS_UPDATE_FAILED", DriverErrorCodes.ErrorCodes[0xFF].Trim());
         }
     }
 
