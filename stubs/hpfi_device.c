@@ -35,7 +35,9 @@ int HPFI_CheckUpdateCapacity(UPDATE_CAPACITY *c)
     return 0;
 }
 
+#ifndef NO_DEVICE_ID
 int HPFI_SetDeviceID(DEVICEID *id) { device = *id; return 0; }
+#endif
 
 int HPFI_GetSerialNumber(SERIAL_NUMBER *sn)
 {

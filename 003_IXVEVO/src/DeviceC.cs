@@ -121,8 +121,8 @@ namespace IXVEVO
 
         /// <summary>
         /// Binds the plug-in's exports in order and returns false at the first missing mandatory
-        /// one (interface version, reset, get/set package version, check update capacity), leaving
-        /// every later delegate null. Optional exports only log a warning, and the methods that use
+        /// one (interface version, reset, get/set package version, check update capacity), or at an
+        /// interface version other than INTERFACE_VERSION, leaving every later delegate null. Optional exports only log a warning, and the methods that use
         /// them treat a null delegate as "not supported".
         /// </summary>
         public bool Load(DeviceDll dllPath)
@@ -156,6 +156,12 @@ namespace IXVEVO
             if (InterfaceVersion == null)
             {
                 Global.Log.Error("Failed to get HPFI_InterfaceVersion function pointer for {0}", dllPath);
+                Global.Log.TraceOut("False");
+                return false;
+            }
+            if (InterfaceVersion() != INTERFACE_VERSION)
+            {
+                Global.Log.Error("HPFI_InterfaceVersion of {0} is not {1}", dllPath, INTERFACE_VERSION);
                 Global.Log.TraceOut("False");
                 return false;
             }

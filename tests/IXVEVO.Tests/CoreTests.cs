@@ -29,7 +29,7 @@ namespace IXVEVO.Tests
         public void DeviceC_DrivesTheHelperDll()
         {
             DeviceDll dll = new DeviceDll(TestFiles.Stub("hpfi_device.dll"), "03F0", "0BAF", "SN12345678XYZ");
-            DeviceC device = new DeviceC();
+            FirmwareInstaller.DeviceC device = new FirmwareInstaller.DeviceC();
             Assert.True(device.Load(dll));
             Assert.Equal("SN12345678", dll.DeviceSerialNumber);
             Assert.Equal("03:F0:0B:AF:00:00", dll.DeviceMACAddress);
@@ -47,6 +47,13 @@ namespace IXVEVO.Tests
             Assert.True(device.GetChassisType(ref chassis));
             Assert.Equal(10, chassis);
 
+            // Without the optional device-ID export, the chassis calls skip the device selection.
+            FirmwareInstaller.DeviceC noId = new FirmwareInstaller.DeviceC();
+            Assert.True(noId.Load(new DeviceDll(TestFiles.Stub("hpfi_device_noid.dll"), "03F0", "0BAF", "")));
+            Assert.True(noId.SetChassisType(7));
+            Assert.True(noId.GetChassisType(ref chassis));
+            Assert.Equal(7, chassis);
+
             // The other version's copy drives the same device.
             IXVEVO.DeviceC other = new IXVEVO.DeviceC();
             Assert.True(other.Load(dll));
@@ -58,8 +65,8 @@ namespace IXVEVO.Tests
         [Fact]
         public void DeviceC_LoadFailsWithoutAMandatoryExportOrFile()
         {
-            Assert.False(new DeviceC().Load(new DeviceDll(TestFiles.Stub("hpfi_firmware.dll"), "03F0", "0BAF", "")));
-            Assert.False(new DeviceC().Load(new DeviceDll(TestFiles.Stub("missing.dll"), "03F0", "0BAF", "")));
+            Assert.False(new FirmwareInstaller.DeviceC().Load(new DeviceDll(TestFiles.Stub("hpfi_firmware.dll"), "03F0", "0BAF", "")));
+            Assert.False(new FirmwareInstaller.DeviceC().Load(new DeviceDll(TestFiles.Stub("missing.dll"), "03F0", "0BAF", "")));
         }
 
         [Fact]

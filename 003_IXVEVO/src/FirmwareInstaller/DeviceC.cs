@@ -31,9 +31,9 @@ namespace IXVEVO.FirmwareInstaller
 
         /// <summary>
         /// Binds the exports in order. The first five (InterfaceVersion, DeviceReset,
-        /// Get/SetPackageVersion, CheckUpdateCapacity) are required, and any missing one makes Load
-        /// return false. The rest are optional: a missing one is logged, its delegate stays null,
-        /// and the matching method skips it.
+        /// Get/SetPackageVersion, CheckUpdateCapacity) are required, and any missing one, or an
+        /// interface version other than INTERFACE_VERSION, makes Load return false. The rest are
+        /// optional: a missing one is logged, its delegate stays null, and the matching method skips it.
         /// </summary>
         public bool Load(DeviceDll dllPath)
         {
@@ -63,6 +63,12 @@ namespace IXVEVO.FirmwareInstaller
             if (InterfaceVersion == null)
             {
                 Global.Log.Error("Failed to get HPFI_InterfaceVersion function pointer for {0}", dllPath);
+                Global.Log.TraceOut("False");
+                return false;
+            }
+            if (InterfaceVersion() != INTERFACE_VERSION)
+            {
+                Global.Log.Error("HPFI_InterfaceVersion of {0} is not {1}", dllPath, INTERFACE_VERSION);
                 Global.Log.TraceOut("False");
                 return false;
             }
@@ -497,8 +503,8 @@ namespace IXVEVO.FirmwareInstaller
         }
 
         /// <summary>
-        /// Depends on the vid, pid and uid stored by Load. The parses sit before the try, so unset
-        /// or non-hex values throw to the caller.
+        /// Depends on the vid, pid and uid stored by Load when the library has the device-ID export.
+        /// The parses sit before the try, so unset or non-hex values throw to the caller.
         /// </summary>
         public override bool SetChassisType(int chassistype)
         {
@@ -506,14 +512,17 @@ namespace IXVEVO.FirmwareInstaller
 
             HPFI_DEVICEID deviceID = new HPFI_DEVICEID();
             deviceID.size = (UIntPtr)Marshal.SizeOf(typeof(HPFI_DEVICEID));
-            deviceID.vid = int.Parse(this.vid, NumberStyles.HexNumber);
-            deviceID.pid = int.Parse(this.pid, NumberStyles.HexNumber);
-            deviceID.uid = this.uid;
+            if (DeviceSetDeviceID != null)
+            {
+                deviceID.vid = int.Parse(this.vid, NumberStyles.HexNumber);
+                deviceID.pid = int.Parse(this.pid, NumberStyles.HexNumber);
+                deviceID.uid = this.uid;
+            }
             try
             {
-                // The device is selected again with the stored identity before the chassis call.
-                // This call's return code is not checked.
-                DeviceSetDeviceID(ref deviceID);
+                // The device is selected again with the stored identity before the chassis call,
+                // unless the library has no device-ID export. This call's return code is not checked.
+                DeviceSetDeviceID?.Invoke(ref deviceID);
 
 
                 // This check comes after the device-ID call. A missing export still reports
@@ -561,12 +570,15 @@ namespace IXVEVO.FirmwareInstaller
 
             HPFI_DEVICEID deviceID = new HPFI_DEVICEID();
             deviceID.size = (UIntPtr)Marshal.SizeOf(typeof(HPFI_DEVICEID));
-            deviceID.vid = int.Parse(this.vid, NumberStyles.HexNumber);
-            deviceID.pid = int.Parse(this.pid, NumberStyles.HexNumber);
-            deviceID.uid = this.uid;
+            if (DeviceSetDeviceID != null)
+            {
+                deviceID.vid = int.Parse(this.vid, NumberStyles.HexNumber);
+                deviceID.pid = int.Parse(this.pid, NumberStyles.HexNumber);
+                deviceID.uid = this.uid;
+            }
             try
             {
-                DeviceSetDeviceID(ref deviceID);
+                DeviceSetDeviceID?.Invoke(ref deviceID);
 
                 // When the export is absent, this returns true with chassistype untouched, so
                 // callers cannot tell the read was skipped.

@@ -36,7 +36,7 @@ namespace IXVEVO.FirmwareInstaller
 
             string query = string.Format("SELECT * FROM Win32_USBHub where PnPDeviceId LIKE '%VID_{0}%' AND PnpDeviceId LIKE '%PID_{1}%' ", EscapeWql(vid), EscapeWql(pid));
 
-            ManagementObjectSearcher mos = new ManagementObjectSearcher(@"root\CIMV2",query);            
+            using ManagementObjectSearcher mos = new ManagementObjectSearcher(@"root\CIMV2",query);            
             for (int i = 0; i < timeoutSeconds + 1; i++)
             {
                 // sleep if we are going to be looping.
@@ -44,7 +44,7 @@ namespace IXVEVO.FirmwareInstaller
                     Thread.Sleep(1000);
 
                 // Reuses one searcher for every poll; each Get runs the query again.
-                var ret = mos.Get();
+                using var ret = mos.Get();
                 if ((ret != null) && (ret.Count > 0))
                 {
                     Global.Log.TraceOut();
@@ -79,14 +79,14 @@ namespace IXVEVO.FirmwareInstaller
         {
             Global.Log.TraceIn();
 
-            ManagementObjectSearcher mos = new ManagementObjectSearcher(@"root\CIMV2", query);
+            using ManagementObjectSearcher mos = new ManagementObjectSearcher(@"root\CIMV2", query);
             for (int i = 0; i < timeoutSeconds + 1; i++)
             {
                 // sleep if we are going to be looping.
                 if (i != 0)
                     Thread.Sleep(1000);
 
-                var ret = mos.Get();
+                using var ret = mos.Get();
                 if ((ret != null) && (ret.Count > 0))
                 {
                     Global.Log.TraceOut();
