@@ -9,7 +9,7 @@ namespace IXVEVO
     public class InstallLogWriter : StreamWriter
     {
         // Date format for the log
-        private const string DATE_FORMAT = "[MM/dd/yyyy hh:mm:ss]";
+        private const string DATE_FORMAT = "[MM/dd/yyyy HH:mm:ss]";
 
         #region properties
         /// <summary>

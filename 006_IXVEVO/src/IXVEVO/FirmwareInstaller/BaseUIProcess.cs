@@ -59,7 +59,7 @@ namespace IXVEVO.FirmwareInstaller
 	#region InstallLogWriter
 	public class InstallLogWriter : StreamWriter
 	{
-		private const string DATE_FORMAT = "[MM/dd/yyyy hh:mm:ss]";
+		private const string DATE_FORMAT = "[MM/dd/yyyy HH:mm:ss]";
 
 		public static InstallLogWriter Log { get; private set; }
 
