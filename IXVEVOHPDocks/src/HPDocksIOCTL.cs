@@ -117,7 +117,7 @@ namespace IXVEVO.HPDocks
             else
                 _logger.AppendLog("Updatenow : "+Convert.ToInt32(!bUpdateOnDisconnect).ToString()); 
 
-            inbuffer[2] = (byte)(0x55);
+            inbuffer[2] = 0x55;
             _logger.AppendLog("Token for OCI in Hex: 0x"+inbuffer[2].ToString("X"));
 
             // Call base class's SendIOCtrl implementation
