@@ -125,20 +125,20 @@ namespace IXVEVO
         /// interface version other than INTERFACE_VERSION, leaving every later delegate null. Optional exports only log a warning, and the methods that use
         /// them treat a null delegate as "not supported".
         /// </summary>
-        public bool Load(DeviceDll dllPath)
+        public bool Load(DeviceDll deviceDll)
         {
             Global.Log.TraceIn();
 
-            Global.Log.Verbose("Loading DLL {0}", dllPath);
+            Global.Log.Verbose("Loading DLL {0}", deviceDll);
 
             // Load the dll library
-            Library = NativeMethods.LoadLibrary(dllPath.DevicePath);
+            Library = NativeMethods.LoadLibrary(deviceDll.DevicePath);
             if (Library == IntPtr.Zero)
             {
                 // GetLastWin32Error reads the error that LoadLibrary left. It has to be read
                 // before any other call, logging included, can overwrite it.
                 int native_error = Marshal.GetLastWin32Error();
-                Global.Log.Error("Failed to load {0}. Win32Error={1}", dllPath, native_error);
+                Global.Log.Error("Failed to load {0}. Win32Error={1}", deviceDll, native_error);
                 Global.Log.TraceOut("False");
                 return false;
             }
@@ -148,20 +148,20 @@ namespace IXVEVO
             if (pHPFI_InterfaceVersion == IntPtr.Zero)
             {
                 int native_error = Marshal.GetLastWin32Error();
-                Global.Log.Error("Failed to get HPFI_InterfaceVersion proc address for {0}. Win32Error={1}", dllPath, native_error);
+                Global.Log.Error("Failed to get HPFI_InterfaceVersion proc address for {0}. Win32Error={1}", deviceDll, native_error);
                 Global.Log.TraceOut("False");
                 return false;
             }
             InterfaceVersion = (HPFI_InterfaceVersion)Marshal.GetDelegateForFunctionPointer(pHPFI_InterfaceVersion, typeof(HPFI_InterfaceVersion));
             if (InterfaceVersion == null)
             {
-                Global.Log.Error("Failed to get HPFI_InterfaceVersion function pointer for {0}", dllPath);
+                Global.Log.Error("Failed to get HPFI_InterfaceVersion function pointer for {0}", deviceDll);
                 Global.Log.TraceOut("False");
                 return false;
             }
             if (InterfaceVersion() != INTERFACE_VERSION)
             {
-                Global.Log.Error("HPFI_InterfaceVersion of {0} is not {1}", dllPath, INTERFACE_VERSION);
+                Global.Log.Error("HPFI_InterfaceVersion of {0} is not {1}", deviceDll, INTERFACE_VERSION);
                 Global.Log.TraceOut("False");
                 return false;
             }
@@ -172,14 +172,14 @@ namespace IXVEVO
             if (pHPFI_DeviceReset == IntPtr.Zero)
             {
                 int native_error = Marshal.GetLastWin32Error();
-                Global.Log.Error("Failed to get HPFI_DeviceReset proc address for {0}. Win32Error={1}", dllPath, native_error);
+                Global.Log.Error("Failed to get HPFI_DeviceReset proc address for {0}. Win32Error={1}", deviceDll, native_error);
                 Global.Log.TraceOut("False");
                 return false;
             }
             DeviceReset = (HPFI_DeviceReset)Marshal.GetDelegateForFunctionPointer(pHPFI_DeviceReset, typeof(HPFI_DeviceReset));
             if (DeviceReset == null)
             {
-                Global.Log.Error("Failed to get HPFI_DeviceReset function pointer for {0}", dllPath);
+                Global.Log.Error("Failed to get HPFI_DeviceReset function pointer for {0}", deviceDll);
                 Global.Log.TraceOut("False");
                 return false;
             }
@@ -189,14 +189,14 @@ namespace IXVEVO
             if (pHPFI_GetPackageVersion == IntPtr.Zero)
             {
                 int native_error = Marshal.GetLastWin32Error();
-                Global.Log.Error("Failed to get HPFI_GetPackageVersion proc address for {0}. Win32Error={1}", dllPath, native_error);
+                Global.Log.Error("Failed to get HPFI_GetPackageVersion proc address for {0}. Win32Error={1}", deviceDll, native_error);
                 Global.Log.TraceOut("False");
                 return false;
             }
             DeviceGetPackageVersion = (HPFI_GetPackageVersion)Marshal.GetDelegateForFunctionPointer(pHPFI_GetPackageVersion, typeof(HPFI_GetPackageVersion));
             if (DeviceGetPackageVersion == null)
             {
-                Global.Log.Error("Failed to get HPFI_GetPackageVersion function pointer for {0}", dllPath);
+                Global.Log.Error("Failed to get HPFI_GetPackageVersion function pointer for {0}", deviceDll);
                 Global.Log.TraceOut("False");
                 return false;
             }
@@ -206,14 +206,14 @@ namespace IXVEVO
             if (pHPFI_SetPackageVersion == IntPtr.Zero)
             {
                 int native_error = Marshal.GetLastWin32Error();
-                Global.Log.Error("Failed to get HPFI_SetPackageVersion proc address for {0}. Win32Error={1}", dllPath, native_error);
+                Global.Log.Error("Failed to get HPFI_SetPackageVersion proc address for {0}. Win32Error={1}", deviceDll, native_error);
                 Global.Log.TraceOut("False");
                 return false;
             }
             DeviceSetPackageVersion = (HPFI_SetPackageVersion)Marshal.GetDelegateForFunctionPointer(pHPFI_SetPackageVersion, typeof(HPFI_SetPackageVersion));
             if (DeviceSetPackageVersion == null)
             {
-                Global.Log.Error("Failed to get HPFI_SetPackageVersion function pointer for {0}", dllPath);
+                Global.Log.Error("Failed to get HPFI_SetPackageVersion function pointer for {0}", deviceDll);
                 Global.Log.TraceOut("False");
                 return false;
             }
@@ -223,14 +223,14 @@ namespace IXVEVO
             if (pHPFI_CheckUpdateCapacity == IntPtr.Zero)
             {
                 int native_error = Marshal.GetLastWin32Error();
-                Global.Log.Warning("Failed to get HPFI_CheckUpdateCapacity proc address for {0}. Win32Error={1}", dllPath, native_error);
+                Global.Log.Warning("Failed to get HPFI_CheckUpdateCapacity proc address for {0}. Win32Error={1}", deviceDll, native_error);
                 Global.Log.TraceOut("False");
                 return false;
             }
             DeviceCheckUpdateCapacity = (HPFI_CheckUpdateCapacity)Marshal.GetDelegateForFunctionPointer(pHPFI_CheckUpdateCapacity, typeof(HPFI_CheckUpdateCapacity));
             if (DeviceCheckUpdateCapacity == null)
             {
-                Global.Log.Warning("Failed to get HPFI_CheckUpdateCapacity function pointer for {0}", dllPath);
+                Global.Log.Warning("Failed to get HPFI_CheckUpdateCapacity function pointer for {0}", deviceDll);
                 Global.Log.TraceOut("False");
                 return false;
             }
@@ -240,7 +240,7 @@ namespace IXVEVO
             if (pHPFI_SetDeviceID == IntPtr.Zero)
             {
                 int native_error = Marshal.GetLastWin32Error();
-                Global.Log.Warning("Failed to get HPFI_SetDeviceID proc address for {0}. Win32Error={1}", dllPath, native_error);
+                Global.Log.Warning("Failed to get HPFI_SetDeviceID proc address for {0}. Win32Error={1}", deviceDll, native_error);
             }
             else
             {
@@ -256,15 +256,15 @@ namespace IXVEVO
                     // VID and PID are held as hex strings, so "04F3" is sent as 0x04F3 = 1267.
                     // Int32.Parse throws on text that is not hex, and nothing here catches it, so
                     // the exception leaves Load.
-                    did.vid = Int32.Parse(dllPath.DeviceVID, NumberStyles.HexNumber);
-                    did.pid = Int32.Parse(dllPath.DevicePID, NumberStyles.HexNumber);
-                    did.uid = dllPath.DeviceUID;
+                    did.vid = Int32.Parse(deviceDll.DeviceVID, NumberStyles.HexNumber);
+                    did.pid = Int32.Parse(deviceDll.DevicePID, NumberStyles.HexNumber);
+                    did.uid = deviceDll.DeviceUID;
                     DeviceSetDeviceID(ref did);
 
                     // set the vid, pid, uid to device instance
-                    this.uid = dllPath.DeviceUID;
-                    this.vid = dllPath.DeviceVID;
-                    this.pid = dllPath.DevicePID;
+                    this.uid = deviceDll.DeviceUID;
+                    this.vid = deviceDll.DeviceVID;
+                    this.pid = deviceDll.DevicePID;
                 }
             }
 
@@ -273,7 +273,7 @@ namespace IXVEVO
             if (pHPFI_GetSerialNumber == IntPtr.Zero)
             {
                 int native_error = Marshal.GetLastWin32Error();
-                Global.Log.Warning("Failed to get pHPFI_GetSerialNumber proc address for {0}. Win32Error={1}", dllPath, native_error);
+                Global.Log.Warning("Failed to get pHPFI_GetSerialNumber proc address for {0}. Win32Error={1}", deviceDll, native_error);
             }
             else
             {
@@ -285,7 +285,7 @@ namespace IXVEVO
                 psn.size = (UIntPtr)Marshal.SizeOf(typeof(HPFI_SERIAL_NUMBER));
                 DeviceGetSerialNumber(ref psn);
 
-                dllPath.DeviceSerialNumber = psntostring(psn);
+                deviceDll.DeviceSerialNumber = psntostring(psn);
             }
 
             IntPtr pHPFI_GetMACAddress = NativeMethods.GetProcAddress(Library, "HPFI_GetMACAddress");
@@ -303,7 +303,7 @@ namespace IXVEVO
                 // its place.
                 if (DeviceGetMACAddress(ref psn) != 0)
                 {
-                    dllPath.DeviceMACAddress = "N/A";
+                    deviceDll.DeviceMACAddress = "N/A";
                 }
                 else
                 {
@@ -322,7 +322,7 @@ namespace IXVEVO
 
                     value = value.ToUpper();
 
-                    dllPath.DeviceMACAddress = value;
+                    deviceDll.DeviceMACAddress = value;
                 }
             }
 
@@ -331,14 +331,14 @@ namespace IXVEVO
             if (pHPFI_SetPowerSensitivity == IntPtr.Zero)
             {
                 int native_error = Marshal.GetLastWin32Error();
-                Global.Log.Warning("Not support pHPFI_SetPowerSensitivity proc address for {0}.", dllPath);
+                Global.Log.Warning("Not support pHPFI_SetPowerSensitivity proc address for {0}.", deviceDll);
             }
             else
             {
                 DeviceSetPowerSensitivity = (HPFI_SetPowerSensitivity)Marshal.GetDelegateForFunctionPointer(pHPFI_SetPowerSensitivity, typeof(HPFI_SetPowerSensitivity));
                 if (DeviceSetPowerSensitivity == null)
                 {
-                    Global.Log.Warning("Not support HPFI_SetPowerSensitivity function pointer for {0}", dllPath);
+                    Global.Log.Warning("Not support HPFI_SetPowerSensitivity function pointer for {0}", deviceDll);
                 }
             }
 
@@ -347,14 +347,14 @@ namespace IXVEVO
             if (pHPFI_SetChassisType == IntPtr.Zero)
             {
                 int native_error = Marshal.GetLastWin32Error();
-                Global.Log.Warning("Not support pHPFI_SetChassisType proc address for {0}.", dllPath);
+                Global.Log.Warning("Not support pHPFI_SetChassisType proc address for {0}.", deviceDll);
             }
             else
             {
                 DeviceSetChassisType = (HPFI_SetChassisType)Marshal.GetDelegateForFunctionPointer(pHPFI_SetChassisType, typeof(HPFI_SetChassisType));
                 if (DeviceSetChassisType == null)
                 {
-                    Global.Log.Warning("Not support HPFI_SetChassisType function pointer for {0}", dllPath);
+                    Global.Log.Warning("Not support HPFI_SetChassisType function pointer for {0}", deviceDll);
                 }
             }
 
@@ -362,14 +362,14 @@ namespace IXVEVO
             if (pHPFI_GetChassisType == IntPtr.Zero)
             {
                 int native_error = Marshal.GetLastWin32Error();
-                Global.Log.Warning("Not support pHPFI_GetChassisType proc address for {0}.", dllPath);
+                Global.Log.Warning("Not support pHPFI_GetChassisType proc address for {0}.", deviceDll);
             }
             else
             {
                 DeviceGetChassisType = (HPFI_GetChassisType)Marshal.GetDelegateForFunctionPointer(pHPFI_GetChassisType, typeof(HPFI_GetChassisType));
                 if (DeviceGetChassisType == null)
                 {
-                    Global.Log.Warning("Not support HPFI_GetChassisType function pointer for {0}", dllPath);
+                    Global.Log.Warning("Not support HPFI_GetChassisType function pointer for {0}", deviceDll);
                 }
             }
 

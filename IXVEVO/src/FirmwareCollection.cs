@@ -18,8 +18,8 @@ namespace IXVEVO {
         /// <summary>
         /// Load a list of DLLs into memory
         /// </summary>
-        /// <param name="dllPaths">The package's firmware components, each with the path of its DLL</param>
-        public void LoadCollection(List<FirmwareDll> dllPaths) {
+        /// <param name="dlls">The package's firmware components, each with the path of its DLL</param>
+        public void LoadCollection(List<FirmwareDll> dlls) {
             Global.Log.TraceIn();
 
             // Each call replaces the list, so plug-ins from an earlier call are discarded rather
@@ -27,12 +27,11 @@ namespace IXVEVO {
             Collection = new List<IFirmware>();
 
             // for each DLL
-            foreach (FirmwareDll dll in dllPaths) {
-                string DLL = dll.Path;
-                Global.Log.Verbose("Loading dll: {0}", DLL);
+            foreach (FirmwareDll dll in dlls) {
+                Global.Log.Verbose("Loading dll: {0}", dll.Path);
 
                 // get the absolute path
-                string path = Path.GetFullPath(DLL);
+                string path = Path.GetFullPath(dll.Path);
                 Global.Log.Verbose("Absolute path: {0}", path);
 
                 try {
@@ -74,10 +73,10 @@ namespace IXVEVO {
 
             // A file that fails here is not retried as native, because only the manifest check
             // above decides the route.
-            Assembly ass = null;
+            Assembly assembly = null;
             try {
                 // load the DLL into memory
-                ass = Assembly.LoadFile(path);
+                assembly = Assembly.LoadFile(path);
             }
             catch (Exception e) {
                 Global.Log.Error("Could not load assembly: {0}", path);
@@ -86,8 +85,8 @@ namespace IXVEVO {
                 return;
             }
 
-            // in case assembly load was successful, but ass is still null
-            if (ass == null) {
+            // in case assembly load was successful, but assembly is still null
+            if (assembly == null) {
                 Global.Log.Error("Loaded assembly was null: {0}", path);
                 Global.Log.TraceOut();
                 return;
@@ -97,7 +96,7 @@ namespace IXVEVO {
             // instances already added to Collection stay there.
             try {
                 // loop thru all types in the assembly
-                foreach (Type ty in ass.GetTypes()) {
+                foreach (Type ty in assembly.GetTypes()) {
                     // Only a class that can be created, and the one the config's Class names when it names one.
                     if (ty.IsAbstract || (!string.IsNullOrEmpty(dll.ClassName) && !ty.Name.Equals(dll.ClassName, StringComparison.OrdinalIgnoreCase))) {
                         continue;

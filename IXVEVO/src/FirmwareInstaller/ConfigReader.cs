@@ -122,7 +122,7 @@ namespace IXVEVO.FirmwareInstaller
         private const String PACKAGEVERSION_NODE = "PackageVersion";
         private const String FIRMWAREVERSION_NODE = "Version";
         private const String FIRMWAREUPDATE_SHUTDOWN_UPDATE_NODE = "ShutdownUpdate";
-        private const String FIRMWAREUPDATE_UPDATE_VIA_UPDATE_NODE = "UpdateViaStage";
+        private const String FIRMWAREUPDATE_UPDATE_VIA_STAGE_NODE = "UpdateViaStage";
         private const String PID_NODE = "PID";
         private const String VID_NODE = "VID";
         private const String UPGRADE_CODE_NODE = "UpgradeCode";
@@ -134,7 +134,7 @@ namespace IXVEVO.FirmwareInstaller
         private const String HIDE_STAGE_RADIO_NODE = "HideStageRadio";
         private const String POPUP_ALLOWED_NODE = "PopupAllowed";
         private const String POPUP_MESSAGE_NODE = "PopupMessage";
-        private const String POWERBUTTOMSENSITIVITY_NODE = "PowerButtonSensitivity";
+        private const String POWERBUTTONSENSITIVITY_NODE = "PowerButtonSensitivity";
         private const String DMCDISPLAYNAME_NODE = "DMCDisplayName";
         private const String DMCVERSION_NODE = "DMCVersion";
         private const String ALLOWEDVALUE_NODE = "AllowedValue";
@@ -339,9 +339,9 @@ namespace IXVEVO.FirmwareInstaller
                     UpgradeCode = upgradeCodeNode.InnerText;
                     Global.Log.Verbose("UpgradeCode={0}", UpgradeCode);
                 }
-                XmlNode intallTimeNode = packageNode.SelectSingleNode(INSTALL_TIME_NODE);
+                XmlNode installTimeNode = packageNode.SelectSingleNode(INSTALL_TIME_NODE);
 
-                if (intallTimeNode == null)
+                if (installTimeNode == null)
                 {
                     Global.Log.Verbose("Install Time node not found in xml. Setting Install Time to 10 minutes as default");
                     // Ten minutes is the default when the node is absent; a present node is copied
@@ -350,7 +350,7 @@ namespace IXVEVO.FirmwareInstaller
                 }
                 else
                 {
-                    InstallTimeMinutes = intallTimeNode.InnerText ;
+                    InstallTimeMinutes = installTimeNode.InnerText ;
                     Global.Log.Verbose("InstallTime={0}", InstallTimeMinutes);
                 }
 
@@ -388,7 +388,7 @@ namespace IXVEVO.FirmwareInstaller
                     PopupMessage = popupMessageNode.InnerText;
                 }
 
-                XmlNode powerButtonSensitivityNode = packageNode.SelectSingleNode(POWERBUTTOMSENSITIVITY_NODE);
+                XmlNode powerButtonSensitivityNode = packageNode.SelectSingleNode(POWERBUTTONSENSITIVITY_NODE);
                 if (powerButtonSensitivityNode != null)
                 {
                     // When PowerButtonSensitivity is present, all three children are required; a
@@ -432,12 +432,12 @@ namespace IXVEVO.FirmwareInstaller
                     if (deviceNode != null)
                     {
                         // Find the next dll
-                        XmlNode deviceType = deviceNode.SelectSingleNode(Environment.Is64BitProcess ? PATH64_NODE : PATH86_NODE);
+                        XmlNode devicePathNode = deviceNode.SelectSingleNode(Environment.Is64BitProcess ? PATH64_NODE : PATH86_NODE);
 
-                        if (deviceType != null)
+                        if (devicePathNode != null)
                         {
-                            Global.Log.Verbose("Device DLL relative path listed in xml: {0}", deviceType.InnerText);
-                            dllPath = Path.GetFullPath(Path.Combine(path, deviceType.InnerText));
+                            Global.Log.Verbose("Device DLL relative path listed in xml: {0}", devicePathNode.InnerText);
+                            dllPath = Path.GetFullPath(Path.Combine(path, devicePathNode.InnerText));
                             DevicePath.Add(dllPath);
                             Global.Log.Verbose("Full device DLL path: {0}", dllPath);
                         }
@@ -446,12 +446,12 @@ namespace IXVEVO.FirmwareInstaller
                             Global.Log.Verbose("Device node contained no path node.");
                         }
 
-                        XmlNode deviceTypePID = deviceNode.SelectSingleNode(PID_NODE);
+                        XmlNode devicePIDNode = deviceNode.SelectSingleNode(PID_NODE);
 
-                        if (deviceTypePID != null)
+                        if (devicePIDNode != null)
                         {
-                            Global.Log.Verbose("Device PID: {0}", deviceTypePID.InnerText);
-                            pid = deviceTypePID.InnerText;
+                            Global.Log.Verbose("Device PID: {0}", devicePIDNode.InnerText);
+                            pid = devicePIDNode.InnerText;
                             DevicePID.Add(pid);
                         }
                         else
@@ -459,12 +459,12 @@ namespace IXVEVO.FirmwareInstaller
                             Global.Log.Verbose("Device node contained no PID node.");
                         }
 
-                        XmlNode deviceTypeVID = deviceNode.SelectSingleNode(VID_NODE);
+                        XmlNode deviceVIDNode = deviceNode.SelectSingleNode(VID_NODE);
 
-                        if (deviceTypeVID != null)
+                        if (deviceVIDNode != null)
                         {
-                            Global.Log.Verbose("Device VID: {0}", deviceTypeVID.InnerText);
-                            vid = deviceTypeVID.InnerText;
+                            Global.Log.Verbose("Device VID: {0}", deviceVIDNode.InnerText);
+                            vid = deviceVIDNode.InnerText;
                             DeviceVID.Add(vid);
                         }
                         else
@@ -513,18 +513,18 @@ namespace IXVEVO.FirmwareInstaller
 
                 foreach (XmlNode firmwareNode in firmwareNodeList)
                 {
-                    XmlNode firmwareType = firmwareNode.SelectSingleNode(Environment.Is64BitProcess ? PATH64_NODE : PATH86_NODE);
+                    XmlNode firmwarePathNode = firmwareNode.SelectSingleNode(Environment.Is64BitProcess ? PATH64_NODE : PATH86_NODE);
                     XmlNode firmwareVersion = firmwareNode.SelectSingleNode(FIRMWAREVERSION_NODE);
 
-                    if (firmwareType == null || firmwareVersion == null)
+                    if (firmwarePathNode == null || firmwareVersion == null)
                     {
                         Global.Log.Error("There is an invalid firmware node in XML");
                         Global.Log.TraceOut("false");
                         return false;
                     }
 
-                    Global.Log.Verbose("Relative path listed in xml: {0}", firmwareType.InnerText);
-                    String fullPath = Path.GetFullPath(Path.Combine(path, firmwareType.InnerText));
+                    Global.Log.Verbose("Relative path listed in xml: {0}", firmwarePathNode.InnerText);
+                    String fullPath = Path.GetFullPath(Path.Combine(path, firmwarePathNode.InnerText));
                     Global.Log.Verbose("Adding full path: {0}", fullPath);
                     Global.Log.Verbose("Version listed in xml: {0}", firmwareVersion.InnerText);
 
@@ -576,7 +576,7 @@ namespace IXVEVO.FirmwareInstaller
                     // UpdateViaStage is read only when ShutdownUpdate is absent, so ShutdownUpdate
                     // wins when both appear.
                     if (shutdownUpdateNode == null)
-                        shutdownUpdateNode = firmwareNode.SelectSingleNode(FIRMWAREUPDATE_UPDATE_VIA_UPDATE_NODE);
+                        shutdownUpdateNode = firmwareNode.SelectSingleNode(FIRMWAREUPDATE_UPDATE_VIA_STAGE_NODE);
                     if (shutdownUpdateNode != null && shutdownUpdateNode.InnerText.Equals("true", StringComparison.CurrentCultureIgnoreCase))
                     {
                         shutdownUpdate = true;
@@ -599,17 +599,16 @@ namespace IXVEVO.FirmwareInstaller
                         {
                             // Initialize the registry
                             this.WinRegistry = new HPFirmwareWinRegistry();
-                            string packageName = this.PackageName;
-                            this.WinRegistry.SwitchToSubKey(packageName);
+                            this.WinRegistry.SwitchToSubKey(this.PackageName);
                             // InstalledDock holds device ids separated by ";"; an empty value
                             // gives one empty entry, which matches nothing.
-                            string[] nums = WinRegistry.InstalledDock.Split(';');
+                            string[] installedDocks = WinRegistry.InstalledDock.Split(';');
 
                             // There may be multiple matches of this device, we are dealing with each USB port here.
                             // We use pnpDeviceId to distinguish them. 
                             if (((this.WinRegistry.UpdateFirmwareAutoShutdown & this.WinRegistry.SHUTDOWN_UPDATE_BIT) == this.WinRegistry.SHUTDOWN_UPDATE_BIT) && relaunch)
                             {
-                                foreach (var pnpDeviceId in nums)
+                                foreach (var pnpDeviceId in installedDocks)
                                 {
                                     // Sample pnpDeviceID: HID\VID_03F0&PID_942D&Mi_01  
                                     bool deviceFound;
@@ -676,15 +675,14 @@ namespace IXVEVO.FirmwareInstaller
 
                         // Initialize the registry
                         this.WinRegistry = new HPFirmwareWinRegistry();
-                        string packageName = this.PackageName;
-                        this.WinRegistry.SwitchToSubKey(packageName);
-                        string[] nums = WinRegistry.InstalledDock.Split(';');
+                        this.WinRegistry.SwitchToSubKey(this.PackageName);
+                        string[] installedDocks = WinRegistry.InstalledDock.Split(';');
 
                         // There may be multiple matches of this device, we are dealing with each USB port here.
                         // We use pnpDeviceId to distinguish them. 
                         if (((this.WinRegistry.UpdateFirmwareAutoShutdown & this.WinRegistry.SHUTDOWN_UPDATE_BIT) == this.WinRegistry.SHUTDOWN_UPDATE_BIT) && relaunch)
                         {
-                            foreach (var pnpDeviceId in nums)
+                            foreach (var pnpDeviceId in installedDocks)
                             {
                                 // Sample pnpDeviceID: HID\VID_03F0&PID_942D&Mi_01                                  
                                 bool deviceFound;
@@ -767,8 +765,7 @@ namespace IXVEVO.FirmwareInstaller
                     {
                         using (StreamReader sr = new StreamReader(stream))
                         {
-                            string version = sr.ReadToEnd();
-                            xmlDoc.LoadXml(version);
+                            xmlDoc.LoadXml(sr.ReadToEnd());
                         }
                     }
                 }
@@ -825,11 +822,11 @@ namespace IXVEVO.FirmwareInstaller
                     if (deviceNode != null)
                     {
                         // Find the next dll
-                        XmlNode deviceType = deviceNode.SelectSingleNode(PID_NODE);
-                        if (deviceType != null)
+                        XmlNode pidNode = deviceNode.SelectSingleNode(PID_NODE);
+                        if (pidNode != null)
                         {
-                            Global.Log.Information("Device PID: {0}", deviceType.InnerText);
-                            pid = deviceType.InnerText;
+                            Global.Log.Information("Device PID: {0}", pidNode.InnerText);
+                            pid = pidNode.InnerText;
 
                             // find the dll node matching the pid
                             foreach (DeviceDll d in DeviceDlls)
@@ -891,8 +888,8 @@ namespace IXVEVO.FirmwareInstaller
                         SetPackageAllowed = false;
                     }
 
-                    XmlNode HideStageOptionNode = deviceNodeMatched.SelectSingleNode(HIDE_STAGE_RADIO_NODE);
-                    if (HideStageOptionNode != null && HideStageOptionNode.InnerText.Equals("false", StringComparison.CurrentCultureIgnoreCase))
+                    XmlNode hideStageOptionNode = deviceNodeMatched.SelectSingleNode(HIDE_STAGE_RADIO_NODE);
+                    if (hideStageOptionNode != null && hideStageOptionNode.InnerText.Equals("false", StringComparison.CurrentCultureIgnoreCase))
                     {
                         Global.Log.Information("Not Hide Stage Radio");
                         HideStageOption = false;

@@ -35,16 +35,16 @@ namespace IXVEVO.FirmwareInstaller
         /// interface version other than INTERFACE_VERSION, makes Load return false. The rest are
         /// optional: a missing one is logged, its delegate stays null, and the matching method skips it.
         /// </summary>
-        public bool Load(DeviceDll dllPath)
+        public bool Load(DeviceDll deviceDll)
         {
             Global.Log.TraceIn();
 
-            Global.Log.Verbose("Loading Device DLL {0}", dllPath);
-            Library = NativeMethods.LoadLibrary(dllPath.DevicePath);
+            Global.Log.Verbose("Loading Device DLL {0}", deviceDll);
+            Library = NativeMethods.LoadLibrary(deviceDll.DevicePath);
             if (Library == IntPtr.Zero)
             {
                 int win32Error = Marshal.GetLastWin32Error();
-                Global.Log.Error("Failed to load {0}. Win32Error={1}", dllPath, win32Error);
+                Global.Log.Error("Failed to load {0}. Win32Error={1}", deviceDll, win32Error);
                 Global.Log.TraceOut("False");
                 return false;
             }
@@ -55,20 +55,20 @@ namespace IXVEVO.FirmwareInstaller
             if (procAddr == IntPtr.Zero)
             {
                 int win32Error = Marshal.GetLastWin32Error();
-                Global.Log.Error("Failed to get HPFI_InterfaceVersion proc address for {0}. Win32Error={1}", dllPath, win32Error);
+                Global.Log.Error("Failed to get HPFI_InterfaceVersion proc address for {0}. Win32Error={1}", deviceDll, win32Error);
                 Global.Log.TraceOut("False");
                 return false;
             }
             InterfaceVersion = (HPFI_InterfaceVersion)Marshal.GetDelegateForFunctionPointer(procAddr, typeof(HPFI_InterfaceVersion));
             if (InterfaceVersion == null)
             {
-                Global.Log.Error("Failed to get HPFI_InterfaceVersion function pointer for {0}", dllPath);
+                Global.Log.Error("Failed to get HPFI_InterfaceVersion function pointer for {0}", deviceDll);
                 Global.Log.TraceOut("False");
                 return false;
             }
             if (InterfaceVersion() != INTERFACE_VERSION)
             {
-                Global.Log.Error("HPFI_InterfaceVersion of {0} is not {1}", dllPath, INTERFACE_VERSION);
+                Global.Log.Error("HPFI_InterfaceVersion of {0} is not {1}", deviceDll, INTERFACE_VERSION);
                 Global.Log.TraceOut("False");
                 return false;
             }
@@ -77,14 +77,14 @@ namespace IXVEVO.FirmwareInstaller
             if (procAddr == IntPtr.Zero)
             {
                 int win32Error = Marshal.GetLastWin32Error();
-                Global.Log.Error("Failed to get HPFI_DeviceReset proc address for {0}. Win32Error={1}", dllPath, win32Error);
+                Global.Log.Error("Failed to get HPFI_DeviceReset proc address for {0}. Win32Error={1}", deviceDll, win32Error);
                 Global.Log.TraceOut("False");
                 return false;
             }
             DeviceReset = (HPFI_DeviceReset)Marshal.GetDelegateForFunctionPointer(procAddr, typeof(HPFI_DeviceReset));
             if (DeviceReset == null)
             {
-                Global.Log.Error("Failed to get HPFI_DeviceReset function pointer for {0}", dllPath);
+                Global.Log.Error("Failed to get HPFI_DeviceReset function pointer for {0}", deviceDll);
                 Global.Log.TraceOut("False");
                 return false;
             }
@@ -93,14 +93,14 @@ namespace IXVEVO.FirmwareInstaller
             if (procAddr == IntPtr.Zero)
             {
                 int win32Error = Marshal.GetLastWin32Error();
-                Global.Log.Error("Failed to get HPFI_GetPackageVersion proc address for {0}. Win32Error={1}", dllPath, win32Error);
+                Global.Log.Error("Failed to get HPFI_GetPackageVersion proc address for {0}. Win32Error={1}", deviceDll, win32Error);
                 Global.Log.TraceOut("False");
                 return false;
             }
             DeviceGetPackageVersion = (HPFI_GetPackageVersion)Marshal.GetDelegateForFunctionPointer(procAddr, typeof(HPFI_GetPackageVersion));
             if (DeviceGetPackageVersion == null)
             {
-                Global.Log.Error("Failed to get HPFI_GetPackageVersion function pointer for {0}", dllPath);
+                Global.Log.Error("Failed to get HPFI_GetPackageVersion function pointer for {0}", deviceDll);
                 Global.Log.TraceOut("False");
                 return false;
             }
@@ -109,14 +109,14 @@ namespace IXVEVO.FirmwareInstaller
             if (procAddr == IntPtr.Zero)
             {
                 int win32Error = Marshal.GetLastWin32Error();
-                Global.Log.Error("Failed to get HPFI_SetPackageVersion proc address for {0}. Win32Error={1}", dllPath, win32Error);
+                Global.Log.Error("Failed to get HPFI_SetPackageVersion proc address for {0}. Win32Error={1}", deviceDll, win32Error);
                 Global.Log.TraceOut("False");
                 return false;
             }
             DeviceSetPackageVersion = (HPFI_SetPackageVersion)Marshal.GetDelegateForFunctionPointer(procAddr, typeof(HPFI_SetPackageVersion));
             if (DeviceSetPackageVersion == null)
             {
-                Global.Log.Error("Failed to get HPFI_SetPackageVersion function pointer for {0}", dllPath);
+                Global.Log.Error("Failed to get HPFI_SetPackageVersion function pointer for {0}", deviceDll);
                 Global.Log.TraceOut("False");
                 return false;
             }
@@ -129,14 +129,14 @@ namespace IXVEVO.FirmwareInstaller
             if (procAddr == IntPtr.Zero)
             {
                 int win32Error = Marshal.GetLastWin32Error();
-                Global.Log.Warning("Failed to get HPFI_CheckUpdateCapacity proc address for {0}. Win32Error={1}", dllPath, win32Error);
+                Global.Log.Warning("Failed to get HPFI_CheckUpdateCapacity proc address for {0}. Win32Error={1}", deviceDll, win32Error);
                 Global.Log.TraceOut("False");
                 return false;
             }
             DeviceCheckUpdateCapacity = (HPFI_CheckUpdateCapacity)Marshal.GetDelegateForFunctionPointer(procAddr, typeof(HPFI_CheckUpdateCapacity));
             if (DeviceCheckUpdateCapacity == null)
             {
-                Global.Log.Warning("Failed to get HPFI_CheckUpdateCapacity function pointer for {0}", dllPath);
+                Global.Log.Warning("Failed to get HPFI_CheckUpdateCapacity function pointer for {0}", deviceDll);
                 Global.Log.TraceOut("False");
                 return false;
             }
@@ -147,7 +147,7 @@ namespace IXVEVO.FirmwareInstaller
             if (procAddr == IntPtr.Zero)
             {
                 int win32Error = Marshal.GetLastWin32Error();
-                Global.Log.Warning("Failed to get HPFI_SetDeviceID proc address for {0}. Win32Error={1}", dllPath, win32Error);
+                Global.Log.Warning("Failed to get HPFI_SetDeviceID proc address for {0}. Win32Error={1}", deviceDll, win32Error);
             }
             else
             {
@@ -159,11 +159,11 @@ namespace IXVEVO.FirmwareInstaller
                     // VID and PID arrive as hex text with no prefix, for example "1A2B" parses to
                     // 6699. Because these parses sit outside the try, a null or non-hex value
                     // throws out of Load.
-                    deviceID.vid = int.Parse(dllPath.DeviceVID, NumberStyles.HexNumber);
-                    deviceID.pid = int.Parse(dllPath.DevicePID, NumberStyles.HexNumber);
+                    deviceID.vid = int.Parse(deviceDll.DeviceVID, NumberStyles.HexNumber);
+                    deviceID.pid = int.Parse(deviceDll.DevicePID, NumberStyles.HexNumber);
                     // uid is marshaled into a fixed 64-character buffer (see HPFI_DEVICEID), so a
                     // longer value is cut short.
-                    deviceID.uid = dllPath.DeviceUID;
+                    deviceID.uid = deviceDll.DeviceUID;
                     try
                     {
                         int returnCode = DeviceSetDeviceID(ref deviceID);
@@ -174,9 +174,9 @@ namespace IXVEVO.FirmwareInstaller
                         // The identity is kept even when the return code is nonzero; only an
                         // exception skips this. SetChassisType and GetChassisType resend these
                         // stored values.
-                        this.uid = dllPath.DeviceUID;
-                        this.vid = dllPath.DeviceVID;
-                        this.pid = dllPath.DevicePID;
+                        this.uid = deviceDll.DeviceUID;
+                        this.vid = deviceDll.DeviceVID;
+                        this.pid = deviceDll.DevicePID;
                     }
                     catch (Exception ex)
                     {
@@ -189,7 +189,7 @@ namespace IXVEVO.FirmwareInstaller
             if (procAddr == IntPtr.Zero)
             {
                 int win32Error = Marshal.GetLastWin32Error();
-                Global.Log.Warning("Failed to get pHPFI_GetSerialNumber proc address for {0}. Win32Error={1}", dllPath, win32Error);
+                Global.Log.Warning("Failed to get pHPFI_GetSerialNumber proc address for {0}. Win32Error={1}", deviceDll, win32Error);
             }
             else
             {
@@ -203,7 +203,7 @@ namespace IXVEVO.FirmwareInstaller
                     DeviceGetSerialNumber(ref sn);
                     // The return code is not checked here. Whatever the struct holds after the
                     // call is turned into text.
-                    dllPath.DeviceSerialNumber = psntostring(sn);
+                    deviceDll.DeviceSerialNumber = psntostring(sn);
                 }
                 catch (Exception ex)
                 {
@@ -215,7 +215,7 @@ namespace IXVEVO.FirmwareInstaller
             if (procAddr == IntPtr.Zero)
             {
                 int win32Error = Marshal.GetLastWin32Error();
-                Global.Log.Warning("Failed to get pHPFI_GetMacAddress proc address for {0}. Win32Error={1}", dllPath, win32Error);
+                Global.Log.Warning("Failed to get pHPFI_GetMacAddress proc address for {0}. Win32Error={1}", deviceDll, win32Error);
             }
             else
             {
@@ -229,7 +229,7 @@ namespace IXVEVO.FirmwareInstaller
                 int returnCode = DeviceGetMACAddress(ref sn);
                 if (returnCode != 0)
                 {
-                    dllPath.DeviceMACAddress = "N/A";
+                    deviceDll.DeviceMACAddress = "N/A";
                 }
                 else
                 {
@@ -242,7 +242,7 @@ namespace IXVEVO.FirmwareInstaller
                     macAddress = macAddress.Substring(0, 2) + ":" + macAddress.Substring(2, 2) + ":" + macAddress.Substring(4, 2) + ":" + macAddress.Substring(6, 2) + ":" + macAddress.Substring(8, 2) + ":" + macAddress.Substring(10, 2);
                     macAddress = macAddress.ToUpper();
 
-                    dllPath.DeviceMACAddress = macAddress;
+                    deviceDll.DeviceMACAddress = macAddress;
                 }
             }
 
@@ -252,14 +252,14 @@ namespace IXVEVO.FirmwareInstaller
             if (procAddr == IntPtr.Zero)
             {
                 int win32Error = Marshal.GetLastWin32Error();
-                Global.Log.Warning("Not support pHPFI_SetPowerSensitivity proc address for {0}.", dllPath);
+                Global.Log.Warning("Not support pHPFI_SetPowerSensitivity proc address for {0}.", deviceDll);
             }
             else
             {
                 DeviceSetPowerSensitivity = (HPFI_SetPowerSensitivity)Marshal.GetDelegateForFunctionPointer(procAddr, typeof(HPFI_SetPowerSensitivity));
                 if (DeviceSetPowerSensitivity == null)
                 {
-                    Global.Log.Warning("Not support HPFI_SetPowerSensitivity function pointer for {0}", dllPath);
+                    Global.Log.Warning("Not support HPFI_SetPowerSensitivity function pointer for {0}", deviceDll);
                 }
             }
 
@@ -268,14 +268,14 @@ namespace IXVEVO.FirmwareInstaller
             if (procAddr == IntPtr.Zero)
             {
                 int win32Error = Marshal.GetLastWin32Error();
-                Global.Log.Warning("Not support pHPFI_SetChassisType proc address for {0}.", dllPath);
+                Global.Log.Warning("Not support pHPFI_SetChassisType proc address for {0}.", deviceDll);
             }
             else
             {
                 DeviceSetChassisType = (HPFI_SetChassisType)Marshal.GetDelegateForFunctionPointer(procAddr, typeof(HPFI_SetChassisType));
                 if (DeviceSetChassisType == null)
                 {
-                    Global.Log.Warning("Not support HPFI_SetChassisType function pointer for {0}", dllPath);
+                    Global.Log.Warning("Not support HPFI_SetChassisType function pointer for {0}", deviceDll);
                 }
             }
 
@@ -283,14 +283,14 @@ namespace IXVEVO.FirmwareInstaller
             if (procAddr == IntPtr.Zero)
             {
                 int win32Error = Marshal.GetLastWin32Error();
-                Global.Log.Warning("Not support pHPFI_GetChassisType proc address for {0}.", dllPath);
+                Global.Log.Warning("Not support pHPFI_GetChassisType proc address for {0}.", deviceDll);
             }
             else
             {
                 DeviceGetChassisType = (HPFI_GetChassisType)Marshal.GetDelegateForFunctionPointer(procAddr, typeof(HPFI_GetChassisType));
                 if (DeviceGetChassisType == null)
                 {
-                    Global.Log.Warning("Not support HPFI_GetChassisType function pointer for {0}", dllPath);
+                    Global.Log.Warning("Not support HPFI_GetChassisType function pointer for {0}", deviceDll);
                 }
             }
 
