@@ -106,9 +106,9 @@ namespace IXVEVO
             {
                 PostponeMaxCount = POSTPONE_COUNT_DEFAULT;
             }
-            else if (PostponeMaxCount < 0)
+            else if (PostponeMaxCount < POSTPONE_COUNT_MIN)
             {
-                PostponeMaxCount = 0;
+                PostponeMaxCount = POSTPONE_COUNT_MIN;
             }
 
             // End of countdown

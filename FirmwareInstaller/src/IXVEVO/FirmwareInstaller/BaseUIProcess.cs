@@ -171,7 +171,7 @@ namespace IXVEVO.FirmwareInstaller
 
 			PostponeMaxCount = WinRegistry.PostponeMax;
 			if (PostponeMaxCount < 0) PostponeMaxCount = POSTPONE_COUNT_DEFAULT;
-			else if (PostponeMaxCount < 0) PostponeMaxCount = 0;
+			else if (PostponeMaxCount < POSTPONE_COUNT_MIN) PostponeMaxCount = POSTPONE_COUNT_MIN;
 
 			// Number of 100 ms ticks in the countdown, e.g. 60 seconds gives 600 ticks; the
 			// progress bar counts down from this value.
