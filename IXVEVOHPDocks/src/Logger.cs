@@ -10,7 +10,7 @@ namespace IXVEVO.HPDocks
     /// </summary>
     public class Logger
     {
-        private string _className = "";
+        private string _logBasePath = "";
 
         public static readonly string FirmwareDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
         public static readonly string LoggerExtension = "_OCI.log";
@@ -35,7 +35,7 @@ namespace IXVEVO.HPDocks
         {
             // The log path lives beside the executing assembly, e.g. "Dock" becomes "<assembly
             // dir>\Dock_OCI.log". It is set before the Disabled check so LogFileName stays valid.
-            _className = Path.Combine(FirmwareDir, className);
+            _logBasePath = Path.Combine(FirmwareDir, className);
 
             if (Disabled)
             {
@@ -47,7 +47,7 @@ namespace IXVEVO.HPDocks
 
                 // Opened in append mode, so every new Logger adds a blank line and a separator
                 // header to the existing file.
-                using (var writer = new StreamWriter(_className + LoggerExtension, true))
+                using (var writer = new StreamWriter(_logBasePath + LoggerExtension, true))
                 {
                     writer.WriteLine();
                     writer.WriteLine(DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss:ffff") + " : --------------------------------------- " + className);
@@ -84,12 +84,12 @@ namespace IXVEVO.HPDocks
 
                 // The file is opened and closed on every call. Any I/O error is swallowed, so a
                 // lost line is silent.
-                File.AppendAllLines(_className + LoggerExtension, createtext);
+                File.AppendAllLines(_logBasePath + LoggerExtension, createtext);
 
                 if (WriteInConsole)
                 {
                     // The console line shows the full path prefix, not just the name.
-                    Console.WriteLine(timestamp + " : " + _className + ": " + message);
+                    Console.WriteLine(timestamp + " : " + _logBasePath + ": " + message);
                 }
             }
             catch (Exception)
@@ -103,7 +103,7 @@ namespace IXVEVO.HPDocks
         /// </summary>
         public string LogFileName
         {
-            get { return _className + LoggerExtension; }
+            get { return _logBasePath + LoggerExtension; }
         }
 
         /// <summary>
